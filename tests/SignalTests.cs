@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -65,25 +66,30 @@ namespace GstApp.Tests {
 		public void EosFiresOnceAndSerializedEventsFire() {
 			using var stream = new Stream(2);
 			var eos = 0;
-			var events = new List<string>();
+			var fired = 0;
 			using var done = new ManualResetEventSlim();
 			stream.Sink.EmitSignals = true;
 			stream.Sink.OnEos += (sink, args) => {
 				Interlocked.Increment(ref eos);
 				done.Set();
 			};
+			// Not handled: the event stays queued for PullObject
 			stream.Sink.OnNewSerializedEvent += (sink, args) => {
-				events.Add(Native.Describe(sink.PullObject()));
-				return true;
+				Interlocked.Increment(ref fired);
+				return false;
 			};
 			stream.Pipeline.SetState(Gst.State.Playing);
-			while (stream.Sink.PullSample() != null) {}
+			var events = new List<string>();
+			for (var obj = stream.Sink.PullObject(); obj != null; obj = stream.Sink.PullObject())
+				if (Native.Describe(obj) != "sample")
+					events.Add(Native.Describe(obj));
 			Assert.True(done.Wait(5000));
 			stream.Pipeline.SetState(Gst.State.Null);
 			Assert.Equal(1, eos);
-			Assert.Equal(new[] { "stream-start", "caps", "segment" }, events);
+			// Once for each event that came downstream; appsink queues the caps once more itself
+			Assert.Equal(3, fired);
+			Assert.Equal(new[] { "stream-start", "caps", "segment" }, events.Distinct());
 		}
-	
 
 		[Fact]
 		public void ActionSignalsRunTheirHandlers() {
