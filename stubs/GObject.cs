@@ -242,8 +242,8 @@ namespace GObject.Internal {
 		private static readonly Dictionary<(IntPtr, string, Delegate), ulong> Connections = new();
 
 		public static void Connect(GObject.Object sender, string signal, Delegate handler, Func<IntPtr[], object> call) {
-			// sizeof (GClosure) is 32
 			var data = GCHandle.ToIntPtr(GCHandle.Alloc(call));
+			// sizeof (GClosure) is 32
 			var closure = g_closure_new_simple(32, data);
 			g_closure_set_marshal(closure, &Invoke);
 			g_closure_add_finalize_notifier(closure, data, &Free);
