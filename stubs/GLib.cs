@@ -50,8 +50,8 @@ namespace GLib.Internal {
 		public Utf8StringArrayUnownedHandle() : base(false) {}
 		public string[] ConvertToStringArray() {
 			var result = new List<string>();
-			for (var i = 0; !IsInvalid && Marshal.ReadIntPtr(handle, i * IntPtr.Size) != IntPtr.Zero; i++)
-				result.Add(Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(handle, i * IntPtr.Size))!);
+			for (IntPtr item; !IsInvalid && (item = Marshal.ReadIntPtr(handle, result.Count * IntPtr.Size)) != IntPtr.Zero;)
+				result.Add(Marshal.PtrToStringUTF8(item)!);
 			return result.ToArray();
 		}
 		protected override bool ReleaseHandle() => true;

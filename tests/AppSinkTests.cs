@@ -96,7 +96,7 @@ namespace GstApp.Tests {
 			var objects = new List<string>();
 			for (var obj = stream.Sink.PullObject(); obj != null; obj = stream.Sink.PullObject())
 				objects.Add(Native.Describe(obj));
-			// videotestsrc may send its caps twice
+			// appsink queues the caps once more itself, from setcaps
 			Assert.Equal(new[] { "stream-start", "caps", "segment", "sample" }, objects.Where((obj, i) => i == 0 || obj != objects[i - 1]));
 			Assert.Equal(2, objects.Count(obj => obj == "sample"));
 		}
