@@ -37,18 +37,15 @@ namespace GstApp {
 		{
 			// Goes through the URI handler interface on the same native pointer, converting the
 			// returned string array into a managed array.
-			var result = Gst.Internal.URIHandler.GetProtocols(this.Handle.DangerousGetHandle()).ConvertToStringArray();
-			return result;
+			return Gst.Internal.URIHandler.GetProtocols(this.Handle.DangerousGetHandle()).ConvertToStringArray();
 		}
 		public string GetUri()
 		{
-			var result = Gst.Internal.URIHandler.GetUri(this.Handle.DangerousGetHandle()).ConvertToString();
-			return result;
+			return Gst.Internal.URIHandler.GetUri(this.Handle.DangerousGetHandle()).ConvertToString();
 		}
 		public Gst.URIType GetUriType()
 		{
-			Gst.URIType result = Gst.Internal.URIHandler.GetUriType(this.Handle.DangerousGetHandle());
-			return result;
+			return Gst.Internal.URIHandler.GetUriType(this.Handle.DangerousGetHandle());
 		}
 		/// <summary>
 		/// A non-null uri is required, because it is marshalled through a non-nullable UTF-8 handle
@@ -75,8 +72,7 @@ namespace GstApp {
 		[Version("1.12")]
 		public bool GetBufferListSupport()
 		{
-			var result = GstApp.Internal.AppSink.GetBufferListSupport(this.Handle.DangerousGetHandle());
-			return result;
+			return GstApp.Internal.AppSink.GetBufferListSupport(this.Handle.DangerousGetHandle());
 		}
 		[Version("1.12")]
 		public void SetBufferListSupport(bool enableLists)
@@ -102,14 +98,12 @@ namespace GstApp {
 		{
 			// Passing null clears the accepted caps by handing a null native handle down;
 			// otherwise the caller's handle is passed without transferring ownership.
-			Gst.Internal.CapsHandle allocNativecaps = caps == null ? Gst.Internal.CapsUnownedHandle.NullHandle : caps.Handle;
-			GstApp.Internal.AppSink.SetCaps(this.Handle.DangerousGetHandle(), allocNativecaps);
+			GstApp.Internal.AppSink.SetCaps(this.Handle.DangerousGetHandle(), caps == null ? Gst.Internal.CapsUnownedHandle.NullHandle : caps.Handle);
 		}
 
 		public bool GetDrop()
 		{
-			var result = GstApp.Internal.AppSink.GetDrop(this.Handle.DangerousGetHandle());
-			return result;
+			return GstApp.Internal.AppSink.GetDrop(this.Handle.DangerousGetHandle());
 		}
 		public void SetDrop(bool drop)
 		{
@@ -118,8 +112,7 @@ namespace GstApp {
 
 		public bool GetEmitSignals()
 		{
-			var result = GstApp.Internal.AppSink.GetEmitSignals(this.Handle.DangerousGetHandle());
-			return result;
+			return GstApp.Internal.AppSink.GetEmitSignals(this.Handle.DangerousGetHandle());
 		}
 		public void SetEmitSignals(bool emit)
 		{
@@ -128,13 +121,11 @@ namespace GstApp {
 
 		public bool IsEos()
 		{
-			var result = GstApp.Internal.AppSink.IsEos(this.Handle.DangerousGetHandle());
-			return result;
+			return GstApp.Internal.AppSink.IsEos(this.Handle.DangerousGetHandle());
 		}
 		public uint GetMaxBuffers()
 		{
-			var result = GstApp.Internal.AppSink.GetMaxBuffers(this.Handle.DangerousGetHandle());
-			return result;
+			return GstApp.Internal.AppSink.GetMaxBuffers(this.Handle.DangerousGetHandle());
 		}
 		public void SetMaxBuffers(uint max)
 		{
@@ -148,8 +139,7 @@ namespace GstApp {
 		[Version("1.24")]
 		public ulong GetMaxBytes()
 		{
-			var result = GstApp.Internal.AppSink.GetMaxBytes(this.Handle.DangerousGetHandle());
-			return result;
+			return GstApp.Internal.AppSink.GetMaxBytes(this.Handle.DangerousGetHandle());
 		}
 		[Version("1.24")]
 		public void SetMaxBytes(ulong max)
@@ -161,8 +151,7 @@ namespace GstApp {
 		public Gst.ClockTime GetMaxTime()
 		{
 			// The native value is a raw unsigned count that is cast to ClockTime here.
-			var result = (Gst.ClockTime) GstApp.Internal.AppSink.GetMaxTime(this.Handle.DangerousGetHandle());
-			return result;
+			return (Gst.ClockTime) GstApp.Internal.AppSink.GetMaxTime(this.Handle.DangerousGetHandle());
 		}
 		[Version("1.24")]
 		public void SetMaxTime(Gst.ClockTime max)
@@ -171,8 +160,7 @@ namespace GstApp {
 		}
 		public bool GetWaitOnEos()
 		{
-			var result = GstApp.Internal.AppSink.GetWaitOnEos(this.Handle.DangerousGetHandle());
-			return result;
+			return GstApp.Internal.AppSink.GetWaitOnEos(this.Handle.DangerousGetHandle());
 		}
 		public void SetWaitOnEos(bool wait)
 		{
@@ -284,8 +272,7 @@ namespace GstApp {
 		/// </summary>
 		public bool Drop {
 			get {
-				var result = GstApp.Internal.AppSink.GetDrop(this.Handle.DangerousGetHandle());
-				return result;
+				return GstApp.Internal.AppSink.GetDrop(this.Handle.DangerousGetHandle());
 			}
 			set {
 				GstApp.Internal.AppSink.SetDrop(this.Handle.DangerousGetHandle(), value);
@@ -294,8 +281,7 @@ namespace GstApp {
 		public static readonly GObject.Property<bool, GstApp.AppSink> EmitSignalsPropertyDefinition = new GObject.Property<bool, GstApp.AppSink>("emit-signals", "EmitSignals");
 		public bool EmitSignals {
 			get {
-				var result = GstApp.Internal.AppSink.GetEmitSignals(this.Handle.DangerousGetHandle());
-				return result;
+				return GstApp.Internal.AppSink.GetEmitSignals(this.Handle.DangerousGetHandle());
 			}
 			set {
 				GstApp.Internal.AppSink.SetEmitSignals(this.Handle.DangerousGetHandle(), value);
@@ -307,15 +293,13 @@ namespace GstApp {
 		/// </summary>
 		public bool Eos {
 			get {
-				var result = GstApp.Internal.AppSink.IsEos(this.Handle.DangerousGetHandle());
-				return result;
+				return GstApp.Internal.AppSink.IsEos(this.Handle.DangerousGetHandle());
 			}
 		}
 		public static readonly GObject.Property<uint, GstApp.AppSink> MaxBuffersPropertyDefinition = new GObject.Property<uint, GstApp.AppSink>("max-buffers", "MaxBuffers");
 		public uint MaxBuffers {
 			get {
-				var result = GstApp.Internal.AppSink.GetMaxBuffers(this.Handle.DangerousGetHandle());
-				return result;
+				return GstApp.Internal.AppSink.GetMaxBuffers(this.Handle.DangerousGetHandle());
 			}
 			set {
 				GstApp.Internal.AppSink.SetMaxBuffers(this.Handle.DangerousGetHandle(), value);
@@ -324,8 +308,7 @@ namespace GstApp {
 		public static readonly GObject.Property<ulong, GstApp.AppSink> MaxBytesPropertyDefinition = new GObject.Property<ulong, GstApp.AppSink>("max-bytes", "MaxBytes");
 		public ulong MaxBytes {
 			get {
-				var result = GstApp.Internal.AppSink.GetMaxBytes(this.Handle.DangerousGetHandle());
-				return result;
+				return GstApp.Internal.AppSink.GetMaxBytes(this.Handle.DangerousGetHandle());
 			}
 			set {
 				GstApp.Internal.AppSink.SetMaxBytes(this.Handle.DangerousGetHandle(), value);
@@ -338,8 +321,7 @@ namespace GstApp {
 		/// </summary>
 		public ulong MaxTime {
 			get {
-				var result = GstApp.Internal.AppSink.GetMaxTime(this.Handle.DangerousGetHandle());
-				return result;
+				return GstApp.Internal.AppSink.GetMaxTime(this.Handle.DangerousGetHandle());
 			}
 			set {
 				MaxTimePropertyDefinition.Set(this, value);
@@ -348,8 +330,7 @@ namespace GstApp {
 		public static readonly GObject.Property<bool, GstApp.AppSink> WaitOnEosPropertyDefinition = new GObject.Property<bool, GstApp.AppSink>("wait-on-eos", "WaitOnEos");
 		public bool WaitOnEos {
 			get {
-				var result = GstApp.Internal.AppSink.GetWaitOnEos(this.Handle.DangerousGetHandle());
-				return result;
+				return GstApp.Internal.AppSink.GetWaitOnEos(this.Handle.DangerousGetHandle());
 			}
 			set {
 				GstApp.Internal.AppSink.SetWaitOnEos(this.Handle.DangerousGetHandle(), value);
