@@ -53,17 +53,15 @@ namespace GstApp {
 		/// </summary>
 		public bool SetUri(string uri)
 		{
-			unsafe {
-				using var uriNativeUtf8 = GLib.Internal.NonNullableUtf8StringOwnedHandle.Create(uri);
-				GLib.Internal.ErrorOwnedHandle error;
-				var result = Gst.Internal.URIHandler.SetUri(this.Handle.DangerousGetHandle(), uriNativeUtf8, out error);
+			using var uriNativeUtf8 = GLib.Internal.NonNullableUtf8StringOwnedHandle.Create(uri);
+			GLib.Internal.ErrorOwnedHandle error;
+			var result = Gst.Internal.URIHandler.SetUri(this.Handle.DangerousGetHandle(), uriNativeUtf8, out error);
 
-				// A set error handle takes precedence over the boolean result, so a failed call
-				// surfaces as a GException rather than a false return.
-				if (!error.IsInvalid)
-					throw new GLib.GException(error);
-				return result;
-			}
+			// A set error handle takes precedence over the boolean result, so a failed call
+			// surfaces as a GException rather than a false return.
+			if (!error.IsInvalid)
+				throw new GLib.GException(error);
+			return result;
 		}
 		/// <summary>
 		/// Available only from GStreamer 1.12; calling it against an older native library will
